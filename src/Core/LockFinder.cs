@@ -8,6 +8,18 @@ using System.Text;
 
 namespace Diskat.Core
 {
+    /// <summary>
+    /// What Inspect found: the files it saw locked, the programs holding the item, and whether a
+    /// cap cut the search short.
+    /// </summary>
+    public sealed record LockReport(IReadOnlyList<string> LockedFiles, IReadOnlyList<LockingProcess> Processes, bool Truncated);
+
+    /// <summary>
+    /// A program holding a file open. CanClose is false for Explorer and for system processes,
+    /// which the lock dialog never offers to close.
+    /// </summary>
+    public sealed record LockingProcess(int Pid, string Name, string DisplayName, bool CanClose, bool IsExplorer);
+
     public static class LockFinder
     {
         /// <summary>

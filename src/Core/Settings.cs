@@ -24,6 +24,10 @@ public sealed class Settings
 
     public bool CheckForUpdatesOnStartup { get; set; } = true;
     public DateTime? LastUpdateCheckUtc { get; set; }
+    /// <summary>
+    /// The two-letter code the user chose in the language menu; null follows the system.
+    /// </summary>
+    public string? Language { get; set; }
 
     static Settings Load()
     {

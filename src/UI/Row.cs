@@ -7,8 +7,6 @@ using Diskat.Core;
 
 namespace Diskat.UI;
 
-public enum RowKind { Dir, File, Summary }
-
 /// The row data shown inside the table.
 public sealed class Row : System.ComponentModel.INotifyPropertyChanged
 {
