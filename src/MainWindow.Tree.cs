@@ -140,6 +140,17 @@ public partial class MainWindow
     // The ListView's own scroll viewer, used to keep the scroll position across changes.
     private ScrollViewer? TreeScroller => FindChild<ScrollViewer>(Tree);
 
+    // The first visual descendant of type T, depth first.
+    private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            if ((child as T ?? FindChild<T>(child)) is { } found) return found;
+        }
+        return null;
+    }
+
     private void PreserveView(Action change)
     {
         var anchor = Tree.SelectedItem as Row;

@@ -4,6 +4,12 @@ using Diskat.Core;
 namespace Diskat.UI;
 
 /// <summary>
+/// One of the report's largest folders; IsOwnFiles marks the entry for the files directly in the
+/// scanned folder, which has no name of its own.
+/// </summary>
+public sealed record ReportFolder(string Name, long Size, long Files, bool Blocked, bool IsOwnFiles);
+
+/// <summary>
 /// LastWriteUtc holds UTC, unlike ScannedLocal in ReportData.
 /// </summary>
 public sealed record ReportFile(string Name, string Folder, long Size, DateTime LastWriteUtc);
