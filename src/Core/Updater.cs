@@ -19,8 +19,10 @@ public sealed record UpdateInfo(Version Version, string Url, string Sha256, long
 
 public static class Updater
 {
-    const string ApiUrl = "https://updates.example/api/latest";
-    const string TrustedHost = "updates.example";
+    // DISKAT_UPDATE_URL points the check at another update server, such as the stand-in on this
+    // machine; the host it names is then the one trusted for downloads.
+    static string ApiUrl => Environment.GetEnvironmentVariable("DISKAT_UPDATE_URL") ?? "https://updates.example/api/latest";
+    static string TrustedHost => new Uri(ApiUrl).Host;
 
     public static Version CurrentVersion
     {
