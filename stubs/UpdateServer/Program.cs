@@ -33,7 +33,9 @@ public static class UpdateServer
     public static async Task<WebApplication> StartAsync(string file, string version, int port)
     {
         var here = AppContext.BaseDirectory;
-        var cert = X509Certificate2.CreateFromPemFile(Path.Combine(here, "localhost.crt"), Path.Combine(here, "localhost.key"));
+        var pem = X509Certificate2.CreateFromPemFile(Path.Combine(here, "localhost.crt"), Path.Combine(here, "localhost.key"));
+        // Windows' TLS takes no key that lives only in memory, as one read from PEM does.
+        var cert = X509CertificateLoader.LoadPkcs12(pem.Export(X509ContentType.Pkcs12), null);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(cert)));
