@@ -46,7 +46,7 @@ public abstract class DialogWindow : Window
     }
 
     // A cancel button needs no action: WPF closes the dialog with no result on its click or Esc.
-    protected Button AddButton(string text, Action? onClick, bool isDefault = false, bool isCancel = false)
+    protected void AddButton(string text, Action? onClick, bool isDefault = false, bool isCancel = false)
     {
         var button = new Button
         {
@@ -59,6 +59,5 @@ public abstract class DialogWindow : Window
         };
         if (onClick is not null) button.Click += (_, _) => onClick();
         Buttons.Children.Add(button);
-        return button;
     }
 }
