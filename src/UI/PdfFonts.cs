@@ -21,7 +21,7 @@ public static class PdfFonts
     private static readonly Lazy<HashSet<string>> Installed = new(() =>
         new(Fonts.SystemFontFamilies.Select(f => f.Source), StringComparer.OrdinalIgnoreCase));
 
-    // Keyed by family and weight; the export thread and PDFsharp's calls share it.
+    // Keyed by family and weight. Exports run one at a time, so it needs no lock.
     private static readonly Dictionary<string, GlyphTypeface?> Faces = new();
 
     private static bool _installed;
@@ -43,17 +43,14 @@ public static class PdfFonts
     // The face that WPF draws for the family, or null where the family is not installed.
     private static GlyphTypeface? Face(string family, bool bold)
     {
-        lock (Faces)
+        var key = Key(family, bold);
+        if (!Faces.TryGetValue(key, out var face))
         {
-            var key = Key(family, bold);
-            if (!Faces.TryGetValue(key, out var face))
-            {
-                var typeface = new Typeface(new FontFamily(family), FontStyles.Normal,
-                    bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
-                Faces[key] = face = Installed.Value.Contains(family) && typeface.TryGetGlyphTypeface(out var g) ? g : null;
-            }
-            return face;
+            var typeface = new Typeface(new FontFamily(family), FontStyles.Normal,
+                bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
+            Faces[key] = face = Installed.Value.Contains(family) && typeface.TryGetGlyphTypeface(out var g) ? g : null;
         }
+        return face;
     }
 
     private sealed class Resolver : IFontResolver
