@@ -72,12 +72,15 @@ public partial class MainWindow
         node.OwnSize = fresh.OwnSize;
         node.OwnFiles = fresh.OwnFiles;
         node.AccessDenied = fresh.AccessDenied;
+        node.LastWriteUtc = fresh.LastWriteUtc;
 
         // The fresh children are moved under the existing node, so Parent walks and FullPath lead
         // into the current tree.
         foreach (var c in fresh.Children)
             c.Parent = node;
         node.Children = fresh.Children;
+        // Set after Children, as the scanner does.
+        node.Scanned = fresh.Scanned;
 
         for (var p = node.Parent; p is not null; p = p.Parent)
         {

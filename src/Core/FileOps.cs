@@ -94,10 +94,12 @@ public static class FileOps
     private static extern int SHFileOperation(ref SHFILEOPSTRUCT op);
 
     private const uint FO_DELETE = 3;
-    private const ushort FOF_SILENT = 0x4, FOF_NOCONFIRMATION = 0x10, FOF_ALLOWUNDO = 0x40, FOF_NOERRORUI = 0x400;
+    private const ushort FOF_SILENT = 0x4, FOF_NOCONFIRMATION = 0x10, FOF_ALLOWUNDO = 0x40, FOF_NOERRORUI = 0x400,
+        FOF_WANTNUKEWARNING = 0x4000;
 
     /// <summary>
-    /// The program has asked already, so the shell shows no window of its own. The shell's code
+    /// The program has asked already, so the shell shows no window of its own, save its warning
+    /// before an item that can't go to the Recycle Bin is deleted for good. The shell's code
     /// becomes the HResult, where LockFinder.IsInUseError looks for it.
     /// </summary>
     public static void SendToRecycleBin(string path, IntPtr hwnd)
@@ -108,7 +110,7 @@ public static class FileOps
             wFunc = FO_DELETE,
             // The list of paths ends with an empty one; marshalling adds the last terminator.
             pFrom = path + "\0",
-            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT,
+            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_NOERRORUI | FOF_SILENT | FOF_WANTNUKEWARNING,
         };
         int code = SHFileOperation(ref op);
         if (code != 0)
