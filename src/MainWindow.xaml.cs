@@ -164,6 +164,31 @@ public partial class MainWindow : Window
         Title = Loc.T("WindowTitle") + (_isAdmin ? " (" + "Administrator" + ")" : "");
         LangLabel.Text = Loc.Lang.ToUpperInvariant();
 
+        // The window's own captions: the XAML holds them in English for the designer.
+        ScanBtn.Content = Loc.T("Scan");
+        StopBtn.Content = Loc.T("Stop");
+        AdminBtn.Content = Loc.T("Admin");
+        CollapseBtn.Content = Loc.T("Collapse");
+        ExplorerBtn.Content = Loc.T("MenuExplorer");
+        RecycleBtn.Content = Loc.T("MenuRecycle");
+        DeleteBtn.Content = Loc.T("DeletePerm");
+        EmptyTitleText.Text = Loc.T("EmptyTitle");
+        MapTab.Header = Loc.T("TabMap");
+        TopFilesTab.Header = Loc.T("TabTopFiles");
+        TypesTab.Header = Loc.T("TabTypes");
+        AgesTab.Header = Loc.T("TabAges");
+        FindTextHint.Text = Loc.T("FindNameHint");
+        // RowMenu is one shared instance in the window's resources, used by the tree and the map.
+        SetMenuCaptions((ContextMenu)Resources["RowMenu"],
+            "MenuShowInExplorer", "MenuOpen", "MenuCopy", "MenuMap", "MenuRescan", "MenuRecycle", "MenuDeletePerm");
+        SetMenuCaptions(TopFiles.ContextMenu,
+            "MenuShowInExplorer", "MenuOpen", "MenuCopy", "MenuRecycle", "MenuDeletePerm");
+        SetMenuCaptions(TypesList.ContextMenu, "MenuFindType");
+        SetMenuCaptions(AgesList.ContextMenu, "MenuFindOlder");
+        SetColumnCaptions(TopFiles, "ColFileName", "ColSize", "ColModified", "ColFolder");
+        SetColumnCaptions(TypesList, "ColType", "ColSize", "ColFiles", "ColShare");
+        SetColumnCaptions(AgesList, "TabAges", "ColSize", "ColFiles", "ColShare");
+
         UpdateHeaderCaptions();
         InitFindFilters();
         LoadInsights();
@@ -182,6 +207,20 @@ public partial class MainWindow : Window
         Map_HoverChanged(null);
         UpdateStats();
         UpdateSelectionText();
+    }
+
+    // Menu items in their order, separators passed over.
+    private static void SetMenuCaptions(ContextMenu menu, params string[] keys)
+    {
+        foreach (var (item, key) in menu.Items.OfType<MenuItem>().Zip(keys))
+            item.Header = Loc.T(key);
+    }
+
+    // These lists' headers are plain strings on their GridViewColumns.
+    private static void SetColumnCaptions(ListView list, params string[] keys)
+    {
+        foreach (var (column, key) in ((GridView)list.View).Columns.Zip(keys))
+            column.Header = Loc.T(key);
     }
 
     /// <summary>
