@@ -171,9 +171,9 @@ public partial class MainWindow
         {
             timer.Stop();
             // ResetFind may have cleared _findCts and a new search may have started, so only this
-            // search's own source is cleared.
+            // search's own source is cleared, and the button stays "Stop" while that search runs.
             if (ReferenceEquals(_findCts, cts)) _findCts = null;
-            FindBtn.Content = Loc.T("FindSearch");
+            FindBtn.Content = Loc.T(_findCts is not null ? "FindStop" : "FindSearch");
         }
     }
 

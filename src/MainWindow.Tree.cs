@@ -476,7 +476,9 @@ public partial class MainWindow
                 if (row is not null)
                 {
                     SelectRow(row);
-                    _mapClickExact = true;
+                    // A folder with no row yet selects its deepest shown ancestor, and the row
+                    // menu stays closed.
+                    _mapClickExact = row.Dir == it.Node;
                 }
             }
             else
