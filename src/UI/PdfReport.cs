@@ -122,8 +122,8 @@ public static class PdfReport
 
     private sealed class Writer
     {
-        private readonly PdfDocument doc;
-        private readonly ReportData d;
+        private readonly PdfDocument _doc;
+        private readonly ReportData _data;
         private readonly List<PdfPage> _pages = new();
         private XGraphics _g = null!;
         private XImage? _logo;
@@ -133,13 +133,13 @@ public static class PdfReport
         /// </summary>
         private readonly Dictionary<(string, double, bool), XFont> _fonts = new();
 
-        public Writer(PdfDocument doc, ReportData d) { this.doc = doc; this.d = d; }
+        public Writer(PdfDocument doc, ReportData data) { _doc = doc; _data = data; }
 
         private void NewPage()
         {
             // On the first page _g is still null.
             _g?.Dispose();
-            var page = doc.AddPage();
+            var page = _doc.AddPage();
             page.Width = XUnit.FromPoint(PageW);
             page.Height = XUnit.FromPoint(PageH);
             _pages.Add(page);
@@ -431,10 +431,10 @@ public static class PdfReport
         private void DrawHeader()
         {
             double x = Margin;
-            if (d.Logo != null)
+            if (_data.Logo != null)
             {
                 // Converted once and reused on every page.
-                _logo ??= XImage.FromBitmapSource(d.Logo);
+                _logo ??= XImage.FromBitmapSource(_data.Logo);
                 _g.DrawImage(_logo, new XRect(x, _y - 2, 18, 18));
                 x += 24;
             }
@@ -447,7 +447,7 @@ public static class PdfReport
 
         private void Summary()
         {
-            var path = d.RootPath;
+            var path = _data.RootPath;
             // A volume root such as "C:\" has no file name, so it is shown as is.
             var name = path.Length <= 3 ? path : Path.GetFileName(path.TrimEnd('\\'));
             Text(name, Margin, _y, 22, Ink, true, ContentW);
@@ -455,18 +455,18 @@ public static class PdfReport
             Text(path, Margin, _y, 9.5, Sub, false, ContentW, middleEllipsis: true);
             _y += 15;
             // The pattern is localized, but digits and separators come from the invariant culture.
-            var when = d.ScannedLocal.ToString(Loc.T("DateFormat"), CultureInfo.InvariantCulture);
-            Text(Loc.F("PdfScanned", when, d.ScanSeconds), Margin, _y, 9.5, Sub, false, ContentW);
+            var when = _data.ScannedLocal.ToString(Loc.T("DateFormat"), CultureInfo.InvariantCulture);
+            Text(Loc.F("PdfScanned", when, _data.ScanSeconds), Margin, _y, 9.5, Sub, false, ContentW);
             _y += 24;
 
             var stats = new List<(string, string, string?)>
             {
-                (Loc.T("PdfTotal"), Size(d.TotalSize), null),
-                (Loc.T("PdfFiles"), Count(d.Files), null),
-                (Loc.T("PdfFolders"), Count(d.Folders), null),
+                (Loc.T("PdfTotal"), Size(_data.TotalSize), null),
+                (Loc.T("PdfFiles"), Count(_data.Files), null),
+                (Loc.T("PdfFolders"), Count(_data.Folders), null),
             };
-            if (d.DriveName != null && d.DriveTotal > 0)
-                stats.Add((Loc.F("PdfFree", d.DriveName), Size(d.DriveFree), Loc.F("PdfFreeOf", Size(d.DriveTotal))));
+            if (_data.DriveName != null && _data.DriveTotal > 0)
+                stats.Add((Loc.F("PdfFree", _data.DriveName), Size(_data.DriveFree), Loc.F("PdfFreeOf", Size(_data.DriveTotal))));
 
             // Cards share the width with 10pt gaps. For example, four cards give (515.28 - 30) / 4
             // = 121.32 each.
@@ -484,8 +484,8 @@ public static class PdfReport
             _y += 70;
 
             var notes = new List<string>();
-            if (d.ScanStopped) notes.Add(Loc.T("PdfStopped"));
-            if (d.Blocked > 0) notes.Add(Loc.F("PdfIncomplete", Count(d.Blocked)));
+            if (_data.ScanStopped) notes.Add(Loc.T("PdfStopped"));
+            if (_data.Blocked > 0) notes.Add(Loc.F("PdfIncomplete", Count(_data.Blocked)));
             foreach (var msg in notes)
             {
                 // Height comes from the same Wrap call Paragraph uses, so the box fits its text.
@@ -507,13 +507,13 @@ public static class PdfReport
 
         private void Treemap()
         {
-            if (d.Treemap == null) return;
+            if (_data.Treemap == null) return;
             // Keeps the bitmap's aspect ratio. For example, 1600×1000 px becomes 515.28 × 322.05
             // pt. Math.Max guards against a zero width.
-            double h = ContentW * d.Treemap.PixelHeight / Math.Max(1, d.Treemap.PixelWidth);
+            double h = ContentW * _data.Treemap.PixelHeight / Math.Max(1, _data.Treemap.PixelWidth);
             // Reserves the image height so the title is never left alone at the bottom of a page.
             SectionTitle(Loc.T("PdfMap"), h);
-            _g.DrawImage(XImage.FromBitmapSource(d.Treemap), new XRect(Margin, _y, ContentW, h));
+            _g.DrawImage(XImage.FromBitmapSource(_data.Treemap), new XRect(Margin, _y, ContentW, h));
             _y += h + 22;
         }
 
@@ -542,12 +542,11 @@ public static class PdfReport
 
         private void Folders()
         {
-            if (d.TopFolders.Count == 0) return;
+            if (_data.TopFolders.Count == 0) return;
             SectionTitle(Loc.T("PdfTopFolders"), 72);
 
-            // 555.28 is PageW - Margin. Right-aligned columns end at their x, and their headers
-            // span x - 60 to x.
-            double xNum = Margin, xName = 58, xBar = 330, xPct = 445, xSize = 505, xFiles = 555.28;
+            // Right-aligned columns end at their x, and their headers span x - 60 to x.
+            double xNum = Margin, xName = 58, xBar = 330, xPct = 445, xSize = 505, xFiles = PageW - Margin;
             void Head() => TableHeader(
                 ("#", xNum, 16, false), (Loc.T("PdfColName"), xName, xBar - xName - 10, false),
                 (Loc.T("PdfColShare"), xBar, 80, false), (Loc.T("PdfColSize"), xSize - 60, 60, true),
@@ -555,13 +554,13 @@ public static class PdfReport
             Head();
 
             int rank = 0;
-            foreach (var f in d.TopFolders)
+            foreach (var f in _data.TopFolders)
             {
                 // A row that would cross into the footer zone starts a new page and repeats the
                 // column header.
                 if (_y + 18 > PageH - Margin - FooterH) { NewPage(); Head(); }
                 rank++;
-                double pct = d.TotalSize > 0 ? f.Size * 100.0 / d.TotalSize : 0;
+                double pct = _data.TotalSize > 0 ? f.Size * 100.0 / _data.TotalSize : 0;
                 Text(rank.ToString(CultureInfo.InvariantCulture), xNum, _y, 9, Sub);
                 var nameCol = xBar - xName - 10;
                 var label = f.IsOwnFiles ? Loc.T("PdfOwnFiles") : f.Name;
@@ -579,10 +578,10 @@ public static class PdfReport
 
         private void Files()
         {
-            if (d.TopFiles.Count == 0) return;
+            if (_data.TopFiles.Count == 0) return;
             SectionTitle(Loc.T("PdfTopFiles"), 72);
 
-            double xName = Margin, xFolder = 230, xMod = 430, xSize = 555.28;
+            double xName = Margin, xFolder = 230, xMod = 430, xSize = PageW - Margin;
             void Head() => TableHeader(
                 (Loc.T("PdfColName"), xName, xFolder - xName - 10, false),
                 (Loc.T("PdfColFolder"), xFolder, xMod - xFolder - 10, false),
@@ -590,7 +589,7 @@ public static class PdfReport
                 (Loc.T("PdfColSize"), xSize - 60, 60, true));
             Head();
 
-            foreach (var r in d.TopFiles)
+            foreach (var r in _data.TopFiles)
             {
                 if (_y + 17 > PageH - Margin - FooterH) { NewPage(); Head(); }
                 Text(r.Name, xName, _y, 9, Ink, true, xFolder - xName - 8);
@@ -605,20 +604,20 @@ public static class PdfReport
 
         private void Types()
         {
-            if (d.Types.Count == 0) return;
+            if (_data.Types.Count == 0) return;
             // Only the first 14 types get their own row; the rest fold into one row.
-            var rows = d.Types.Take(14).Select(t => (
+            var rows = _data.Types.Take(14).Select(t => (
                 t.Extension.Length == 0 ? Loc.T("PdfNoExt") : t.Extension, t.Size, t.Count)).ToList();
-            if (d.Types.Count > 14)
+            if (_data.Types.Count > 14)
             {
-                var rest = d.Types.Skip(14).ToList();
+                var rest = _data.Types.Skip(14).ToList();
                 rows.Add((Loc.F("PdfOtherTypes", Count(rest.Count)), rest.Sum(t => t.Size), rest.Sum(t => t.Count)));
             }
             // Shares are of all types, others row included.
-            long total = d.Types.Sum(t => t.Size);
+            long total = _data.Types.Sum(t => t.Size);
             SectionTitle(Loc.T("PdfTypes"), 72);
 
-            double xType = Margin, xBar = 190, xPct = 425, xFiles = 490, xSize = 555.28;
+            double xType = Margin, xBar = 190, xPct = 425, xFiles = 490, xSize = PageW - Margin;
             void Head() => TableHeader(
                 (Loc.T("PdfColType"), xType, xBar - xType - 10, false), (Loc.T("PdfColShare"), xBar, 200, false),
                 (Loc.T("PdfColFiles"), xFiles - 60, 60, true), (Loc.T("PdfColSize"), xSize - 60, 60, true));
@@ -640,33 +639,33 @@ public static class PdfReport
 
         private void Ages()
         {
-            long total = d.Ages.Sum(a => a.Size);
+            long total = _data.Ages.Sum(a => a.Size);
             if (total <= 0) return;
             // Reserves room for the strip and every row, because the loop below never breaks the
             // page.
-            SectionTitle(Loc.T("PdfAges"), 44 + d.Ages.Count * 17);
+            SectionTitle(Loc.T("PdfAges"), 44 + _data.Ages.Count * 17);
 
             double x = Margin;
-            for (int i = 0; i < d.Ages.Count; i++)
+            for (int i = 0; i < _data.Ages.Count; i++)
             {
                 // Segment widths add up to ContentW. Zero-size buckets give w = 0, which Rect
                 // skips.
-                double w = ContentW * d.Ages[i].Size / total;
+                double w = ContentW * _data.Ages[i].Size / total;
                 // Colors cycle once there are more than six buckets.
                 Rect(x, _y, w, 12, AgeColors[i % AgeColors.Length]);
                 x += w;
             }
             _y += 22;
 
-            double xPct = 370, xFiles = 470, xSize = 555.28;
+            double xPct = 370, xFiles = 470, xSize = PageW - Margin;
             TableHeader(
                 (Loc.T("PdfColModified"), Margin, 200, false), (Loc.T("PdfColShare"), xPct - 60, 60, true),
                 (Loc.T("PdfColFiles"), xFiles - 60, 60, true), (Loc.T("PdfColSize"), xSize - 60, 60, true));
-            for (int i = 0; i < d.Ages.Count; i++)
+            for (int i = 0; i < _data.Ages.Count; i++)
             {
-                var a = d.Ages[i];
+                var a = _data.Ages[i];
                 Rect(Margin, _y + 3, 8, 8, AgeColors[i % AgeColors.Length], 2);
-                Text(AgeLabel(i, d.Ages.Count), Margin + 16, _y, 9.5, Ink, false, 200);
+                Text(AgeLabel(i, _data.Ages.Count), Margin + 16, _y, 9.5, Ink, false, 200);
                 Text(Pct(a.Size * 100.0 / total), xPct, _y, 8.5, Sub, right: true);
                 Text(Count(a.Count), xFiles, _y, 9, Sub, right: true);
                 Text(Size(a.Size), xSize, _y, 9.5, Ink, true, right: true);
@@ -680,7 +679,7 @@ public static class PdfReport
         /// <summary>Adds a note when the statistics are out of date.</summary>
         private void Notes()
         {
-            if (!d.StatsStale) return;
+            if (!_data.StatsStale) return;
             var text = Loc.T("PdfStale");
             // Only 40pt is reserved before the note paragraph.
             Ensure(Margin);
@@ -704,7 +703,7 @@ public static class PdfReport
                 // 785.89, which is below the 773.89 content limit that Ensure keeps.
                 double fy = PageH - Margin - 10;
                 HLine(fy - 6, Line, 0.75);
-                Text("Diskat " + d.Version + "  ·  product.example", Margin, fy, 8, Sub);
+                Text("Diskat " + _data.Version + "  ·  product.example", Margin, fy, 8, Sub);
                 Text(Loc.F("PdfPage", i + 1, total), PageW - Margin, fy, 8, Sub, right: true);
             }
         }
