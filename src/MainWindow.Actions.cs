@@ -38,8 +38,7 @@ public partial class MainWindow
         {
             Map.SetRoot(dir);
             UpdateMapHeader();
-            // Tab 0 is the map.
-            RightTabs.SelectedIndex = 0;
+            RightTabs.SelectedItem = MapTab;
         }
     }
     private void MenuRescan_Click(object sender, RoutedEventArgs e)

@@ -252,16 +252,16 @@ public partial class MainWindow
         }
         if (n is null) return null;             // not under the current root
 
-        var rootRow = GetDirRow(_root, 0);
+        var row = GetDirRow(_root, 0);
         while (chain.Count > 0)
         {
             var d = chain.Pop();
             // Expanding creates the rows of the next level in _dirRows.
-            if (!rootRow.IsExpanded) Expand(rootRow);
-            if (!_dirRows.TryGetValue(d, out var r)) return rootRow;  // no row yet; stop at the deepest one
-            rootRow = r;
+            if (!row.IsExpanded) Expand(row);
+            if (!_dirRows.TryGetValue(d, out var r)) return row;  // no row yet; stop at the deepest one
+            row = r;
         }
-        return rootRow;
+        return row;
     }
 
     private void SelectRow(Row row)

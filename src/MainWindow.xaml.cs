@@ -161,7 +161,7 @@ public partial class MainWindow : Window
 
     private void ApplyLanguage()
     {
-        Title = Loc.T("WindowTitle") + (_isAdmin ? " (" + "Administrator" + ")" : "");
+        Title = Loc.T("WindowTitle") + (_isAdmin ? " (Administrator)" : "");
         LangLabel.Text = Loc.Lang.ToUpperInvariant();
 
         // The window's own captions: the XAML holds them in English for the designer.
